@@ -61,8 +61,8 @@ public class GameServer
 				}
 				new Thread(() => Serve(connection)) { IsBackground = true }.Start();
 			}
-		} catch(SocketException) {
-			// Stopped.
+		} catch(Exception) {
+			// Stopped, even before this thread began to accept.
 		}
 	}
 
