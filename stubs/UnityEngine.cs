@@ -105,7 +105,7 @@ namespace UnityEngine
 
 	public static class Application
 	{
-		public static RuntimePlatform platform { get; set; }
+		public static RuntimePlatform platform { get; }
 	}
 
 	/// <summary>
