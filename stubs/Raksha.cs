@@ -30,11 +30,7 @@ namespace raksha
 		public abstract void Write(ProtoOutput _output);
 
 		public byte[] ToBytes() {
-			var stream = new MemoryStream();
-			var coded = new CodedOutputStream(stream);
-			Write(new ProtoOutput(coded));
-			coded.Flush();
-			return stream.ToArray();
+			return ProtoOutput.Encode(Write);
 		}
 
 		internal void ReadFrom(ProtoInput input) {
@@ -111,8 +107,16 @@ namespace raksha
 	{
 		private readonly CodedOutputStream output;
 
-		internal ProtoOutput(CodedOutputStream output) {
+		private ProtoOutput(CodedOutputStream output) {
 			this.output = output;
+		}
+
+		internal static byte[] Encode(Action<ProtoOutput> write) {
+			var stream = new MemoryStream();
+			var coded = new CodedOutputStream(stream);
+			write(new ProtoOutput(coded));
+			coded.Flush();
+			return stream.ToArray();
 		}
 
 		public void Write(int key, int value) {
@@ -146,14 +150,11 @@ namespace raksha
 
 		public void Write(int key, ProtoItem[] items) {
 			if(items != null) {
-				var stream = new MemoryStream();
-				var coded = new CodedOutputStream(stream);
-				var array = new ProtoOutput(coded);
-				foreach(var item in items) {
-					array.Write(1, item, true);
-				}
-				coded.Flush();
-				Write(key, stream.ToArray());
+				Write(key, Encode(array => {
+					foreach(var item in items) {
+						array.Write(1, item, true);
+					}
+				}));
 			}
 		}
 	}

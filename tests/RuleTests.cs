@@ -33,7 +33,7 @@ public class RuleTests : GameTest
 		Assert.Equal(0, service.NumRequestsQueued);
 		Assert.True(Play(() => !rpc.Sending));
 
-		var commands = Enumerable.Range(0, 11).Select(i => new EchoCommand("c" + i, FlushMode.Batched)).ToArray();
+		var commands = BatchedCommands(11);
 		foreach(var cmd in commands.Take(10)) {
 			service.Execute(cmd);
 		}
@@ -78,8 +78,12 @@ public class RuleTests : GameTest
 		Assert.Equal("co", replyAtEnd);
 	}
 
+	private static EchoCommand[] BatchedCommands(int count) {
+		return Enumerable.Range(0, count).Select(i => new EchoCommand("c" + i, FlushMode.Batched)).ToArray();
+	}
+
 	private EchoCommand[] ExecuteBatch(int count) {
-		var commands = Enumerable.Range(0, count).Select(i => new EchoCommand("c" + i, FlushMode.Batched)).ToArray();
+		var commands = BatchedCommands(count);
 		foreach(var cmd in commands) {
 			service.Execute(cmd);
 		}
