@@ -173,15 +173,22 @@ namespace com.torvinex.rpc
 				return;
 			}
 			this.processingCmd = true;
-			while(cmdQueue.Count > 0) {
-				this.ExecCmd(cmdQueue[0]);
-				// The command is removed after it runs, so it stays at index 0 while executing.
-				cmdQueue.RemoveAt(0);
-				if(requestsQueue.Count > FlushAuditsAtCount) {
-					this.Flush();
+			try {
+				while(cmdQueue.Count > 0) {
+					try {
+						this.ExecCmd(cmdQueue[0]);
+					} finally {
+						// The command is removed after it runs, or throws, so it stays at index 0
+						// while executing.
+						cmdQueue.RemoveAt(0);
+					}
+					if(requestsQueue.Count > FlushAuditsAtCount) {
+						this.Flush();
+					}
 				}
+			} finally {
+				this.processingCmd = false;
 			}
-			this.processingCmd = false;
 		}
 		
 		private void ExecCmd(IAuditCommand cmd) {
@@ -307,6 +314,7 @@ namespace com.torvinex.rpc
 				for(int i=0; i<reqIds.Count; ++i) {
 					var reqId = reqIds[i];
 					var rpc = Rpc(reqId);
+					reqIdToCommand.Remove(reqId);
 					if(rpc != null) {
 						rpc.ReceivedError(rpcError);
 					}

@@ -50,5 +50,9 @@ public class HubTests : GameTest
 		Assert.False(rpc.Sending);
 		Assert.Empty(server.Received);
 		Assert.Throws<NotImplementedException>(() => service.Execute(new UnmockedCommand()));
+		// A command that threw leaves the service free to run the next.
+		var next = new EchoCommand("next");
+		service.Execute(next);
+		Assert.Equal("next", next.Reply);
 	}
 }
