@@ -301,7 +301,7 @@ namespace com.torvinex.rpc
 					this.ProcessBatchResp(batchResp);
 				}
 			} else {
-				Logger.WarnCh("comms", "Missing payload from NetworkResponse", "token=", networkResp.header != null ? networkResp.header.tokenid : "NULL", "status=", networkResp.header != null ? networkResp.header.status.ToString() : "NULL", "version=", networkResp.header != null ? networkResp.header.version : "NULL");
+				Logger.WarnCh(RpcServices.LOG_CH, "Missing payload from NetworkResponse", "token=", networkResp.header != null ? networkResp.header.tokenid : "NULL", "status=", networkResp.header != null ? networkResp.header.status.ToString() : "NULL", "version=", networkResp.header != null ? networkResp.header.version : "NULL");
 			}
 		}
 		

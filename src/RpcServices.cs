@@ -123,9 +123,9 @@ namespace com.torvinex.rpc
 				try {
 					this.network.FlushCallsBlocking(secondsGivenToFlush, false);
 					network.Disconnect();
-					Logger.InfoCh("comms", this.GetHashCode(), "Network stopped");
+					Logger.InfoCh(LOG_CH, this.GetHashCode(), "Network stopped");
 				} catch(Exception e) {
-					Logger.WarnCh("comms", this.GetHashCode(), "Network not cleanly stopped", e);
+					Logger.WarnCh(LOG_CH, this.GetHashCode(), "Network not cleanly stopped", e);
 				}
 			}
 		}
@@ -139,7 +139,7 @@ namespace com.torvinex.rpc
 		public void OnNetworkDisconnected ()
 		{
 			Handler.OnNetworkDisconnected();
-			Logger.InfoCh("comms", "Network disconnected.");
+			Logger.InfoCh(LOG_CH, "Network disconnected.");
 		}
 		
 		private void HandleNetworkError (NetworkErrorType errorType)
