@@ -372,7 +372,7 @@ namespace com.torvinex.rpc
 						reqIdToCommand.Remove(reqId);
 						// Uses the batch error if present, otherwise a synthetic code -1
 						// "missing-response".
-						rpc.ReceivedError(batchResp.error ?? new RpcError(){code=-1, message="missing-response"});
+						rpc.ReceivedError(batchResp.error ?? new RpcError(){code=CommsErrorCodes.UNITY_ERROR, message="missing-response"});
 					}
 				}
 			}
