@@ -12,9 +12,9 @@ namespace com.torvinex.rpc
     public abstract class AbstractRpcService<BatchReqHeader, BatchRespHeader,
                                                 ReqHeader, RespHeader> : IRpcService
         where BatchReqHeader : ProtoItem, new ()
-        where BatchRespHeader : global::raksha.ProtoItem
-        where ReqHeader : global::raksha.ProtoItem
-        where RespHeader : global::raksha.ProtoItem
+        where BatchRespHeader : ProtoItem
+        where ReqHeader : ProtoItem
+        where RespHeader : ProtoItem
     {
         public Action PreFlush;
 
